@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using ExitGames.Client.Photon.StructWrapping;
 using Photon.Pun;
 using RandomValuablePrice;
 using RandomValueLib;
@@ -119,6 +118,8 @@ namespace RandomValuablePrice
         }
         private void Update()
         {
+            // 让 RPC 中继在进房间前就挂在 PunManager 上，才能收到 Photon 回调
+            _ = RandomValueRpcRelay.Instance;
             RandomValueHud.Tick();
         }
         private void OnDestroy()
