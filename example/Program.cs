@@ -75,9 +75,10 @@ internal static class Program
             case "set":
                 // 键含空格时加引号：set 界面 "显示 HUD" false
                 var m = Regex.Match(line, "^set (\\S+) (?:\"([^\"]+)\"|(\\S+)) ?(.*)$");
-                var entry = _plugin.Config[m.Groups[1].Value, m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value];
+                string section = m.Groups[1].Value, key = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+                var entry = _plugin.Config[section, key];
                 entry.SetSerializedValue(m.Groups[4].Value);
-                Console.WriteLine("[设置] " + m.Groups[1].Value + " / " + (m.Groups[2].Value + m.Groups[3].Value) + " = " + entry.BoxedValue);
+                Console.WriteLine("[设置] " + section + " / " + key + " = " + entry.BoxedValue);
                 break;
             case "list":
                 foreach (var vo in Items)
