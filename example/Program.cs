@@ -27,6 +27,9 @@ internal static class Program
         new GameObject("RunManager").AddComponent<RunManager>().levelCurrent = new Level { name = "Level - Manor" };
         new GameObject("GameDirector").AddComponent<GameDirector>().currentState = GameDirector.gameState.Main;
         _grabber = new GameObject("Player").AddComponent<PhysGrabber>();
+        // 像加载器那样：装了 MoreUIPanel（它的程序集在）就先加载它，软依赖排在前面
+        var hudPlugin = Type.GetType("MoreUIPanel.MoreUIPanelPlugin, MoreUIPanel");
+        if (hudPlugin != null) Chainloader.LoadPlugin(hudPlugin);
         _plugin = Chainloader.LoadPlugin(typeof(RandomValueMod));
         // 另一个插件订阅公开事件
         RandomValueAPI.OnItemRandomized += (vo, oldPrice, newPrice) =>
@@ -85,8 +88,7 @@ internal static class Program
                     Console.WriteLine($"{vo.GetComponent<PhotonView>().ViewID} {vo.name} {vo.dollarValue:F0}");
                 break;
             case "hud":
-                var lines = HudAPI.Draw();
-                Console.WriteLine(lines.Count == 0 ? "HUD 已隐藏" : string.Join("\n", lines));
+                DrawHud();
                 break;
             case "state":
                 GameDirector.instance.currentState = Enum.Parse<GameDirector.gameState>(w[1]);
@@ -104,5 +106,12 @@ internal static class Program
                 Console.WriteLine("未知命令: " + w[0]);
                 break;
         }
+    }
+
+    // 单独成方法：没装 MoreUIPanel 时只有这条命令出错
+    private static void DrawHud()
+    {
+        var lines = HudAPI.Draw();
+        Console.WriteLine(lines.Count == 0 ? "HUD 已隐藏" : string.Join("\n", lines));
     }
 }

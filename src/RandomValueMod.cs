@@ -1,4 +1,5 @@
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -37,6 +38,8 @@ namespace RandomValuablePrice
         // 已修改物品集合 & 价格缓存
         public static HashSet<int> modifiedItemIds = new HashSet<int>();
         public static Dictionary<int, float> priceCache = new Dictionary<int, float>();
+        // 装了 MoreUIPanel 才碰 HUD 类，否则加载它就会抛异常
+        private static bool hudInstalled;
         private void Awake()
         {
             StaticLogger = Logger;
@@ -54,7 +57,8 @@ namespace RandomValuablePrice
             HighValueThreshold.SettingChanged += (sender, e) => { UpdateConfig(); PublishConfigIfMaster(); };
             CashBagRandomizationToggle.SettingChanged += (sender, e) => { UpdateConfig(); PublishConfigIfMaster(); };
             ApplyHarmonyPatches();
-            RandomValueHud.Init();
+            hudInstalled = Chainloader.PluginInfos.ContainsKey("brametia.MoreUIPanel");
+            if (hudInstalled) RandomValueHud.Init();
         }
         /// <summary>
         /// 主机：本地配置变更后立即发布到全局 Room Property
@@ -120,11 +124,11 @@ namespace RandomValuablePrice
         {
             // 让 RPC 中继在进房间前就挂在 PunManager 上，才能收到 Photon 回调
             _ = RandomValueRpcRelay.Instance;
-            RandomValueHud.Tick();
+            if (hudInstalled) RandomValueHud.Tick();
         }
         private void OnDestroy()
         {
-            RandomValueHud.Shutdown();
+            if (hudInstalled) RandomValueHud.Shutdown();
         }
         /// <summary>
         /// 已触顶提示（原价 ≥ 999999 时）

@@ -12,8 +12,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
+        public string GUID { get; }
         public string Name { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -28,6 +29,9 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName) { }
     }
+
+    /// <summary>已加载插件的登记项（这里只看登没登记）</summary>
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -45,10 +49,13 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         private static GameObject _manager;
-        /// <summary>替身自有：像加载器那样把插件类型挂到管理对象上（Awake 随即执行）</summary>
+        /// <summary>已加载的插件，按 GUID</summary>
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        /// <summary>替身自有：像加载器那样先登记插件，再把插件类型挂到管理对象上（Awake 随即执行）</summary>
         public static BaseUnityPlugin LoadPlugin(Type pluginType)
         {
             if (_manager == null) _manager = new GameObject("BepInEx_Manager");
+            PluginInfos[pluginType.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo();
             return (BaseUnityPlugin)_manager.AddComponent(pluginType);
         }
     }

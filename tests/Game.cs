@@ -13,9 +13,18 @@ internal sealed class Game : IDisposable
 {
     private readonly Process _process;
     private readonly BlockingCollection<string> _output = new BlockingCollection<string>();
+    private readonly string _copy;
 
-    public Game(string nickName)
+    /// <param name="moreUIPanel">false：在不带 MoreUIPanel 程序集的副本里运行，如同没装它</param>
+    public Game(string nickName, bool moreUIPanel = true)
     {
+        string dir = AppContext.BaseDirectory;
+        if (!moreUIPanel)
+        {
+            dir = _copy = Directory.CreateTempSubdirectory().FullName;
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+                if (Path.GetFileName(file) != "MoreUIPanel.dll") File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        }
         var start = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true,
@@ -23,7 +32,7 @@ internal sealed class Game : IDisposable
             StandardInputEncoding = new UTF8Encoding(false),
             StandardOutputEncoding = Encoding.UTF8,
         };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+        start.ArgumentList.Add(Path.Combine(dir, "Example.dll"));
         start.ArgumentList.Add(nickName);
         _process = Process.Start(start);
         _process.OutputDataReceived += (sender, e) => { if (e.Data != null) _output.Add(e.Data); };
@@ -70,5 +79,6 @@ internal sealed class Game : IDisposable
     {
         if (!_process.HasExited) _process.Kill();
         _process.Dispose();
+        if (_copy != null) Directory.Delete(_copy, true);
     }
 }

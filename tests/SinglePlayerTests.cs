@@ -10,6 +10,10 @@ public class SinglePlayerTests
         game.WaitFor("[HUD] 已接入 MoreUIPanel");
         game.Send("hud");
         Assert.Equal("倍率范围: 0.50x ~ 2.00x", game.Line("倍率范围"));
+        // 没装 MoreUIPanel（软依赖）：照样加载，只是没有 HUD
+        using var bare = new Game("小明", moreUIPanel: false);
+        bare.Send("spawn 10 1000 Valuable Vase", "grab 10");
+        Assert.DoesNotContain(bare.WaitFor("[API]"), l => l.Contains("[HUD]"));
     }
 
     [Fact]

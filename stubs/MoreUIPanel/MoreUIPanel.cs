@@ -3,10 +3,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using BepInEx;
 using UnityEngine;
 
 namespace MoreUIPanel
 {
+    [BepInPlugin("brametia.MoreUIPanel", "MoreUIPanel", "1.0.0")]
+    public class MoreUIPanelPlugin : BaseUnityPlugin { }
+
     public enum HudAnchor { BottomRight }
 
     public class PanelOptions
