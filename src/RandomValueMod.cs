@@ -77,7 +77,7 @@ namespace RandomValuablePrice
         /// </summary>
         private void UpdateConfig()
         {
-            var config = new RandomizationConfig
+            CurrentConfig = new RandomizationConfig
             {
                 MinMultiplier = MinValueMultiplier.Value,
                 MaxMultiplier = MaxValueMultiplier.Value,
@@ -91,7 +91,6 @@ namespace RandomValuablePrice
                 HighValueThreshold = HighValueThreshold.Value,
                 RandomizeCashBags = CashBagRandomizationToggle.Value
             };
-            CurrentConfig = config;
         }
         private void CreateConfigEntries()
         {
@@ -143,10 +142,10 @@ namespace RandomValuablePrice
         /// </summary>
         public static void ClearCache()
         {
-            RandomValueMod.modifiedItemIds.Clear();
-            RandomValueMod.priceCache.Clear();
-            if (RandomValueMod.EnableVerboseLogging.Value)
-                RandomValueMod.StaticLogger.LogInfo("[Cache] 已清空缓存");
+            modifiedItemIds.Clear();
+            priceCache.Clear();
+            if (EnableVerboseLogging.Value)
+                StaticLogger.LogInfo("[Cache] 已清空缓存");
         }
     }
     /// <summary>

@@ -68,7 +68,7 @@ namespace RandomValuablePrice
         /// 主机：读取自身配置（BepInEx Config）→ 打包快照 → Room Property 同步全房间
         /// 不依赖 PhotonView 是否存在，用 Room CustomProperties，所有客户端通过 OnRoomPropertiesUpdate 接收
         /// </summary>
-        public void PublishConfigSnapshot(RandomValueLib.RandomizationConfig config, int levelSeed)
+        public void PublishConfigSnapshot(RandomizationConfig config, int levelSeed)
         {
             if (!PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom) return;
             var snapshot = new RandomValueConfigSnapshot
@@ -83,7 +83,7 @@ namespace RandomValuablePrice
                 highThreshold = config.HighValueThreshold,
                 cashBag = config.RandomizeCashBags,
                 levelSeed = levelSeed,
-                revision = System.DateTime.UtcNow.Ticks
+                revision = DateTime.UtcNow.Ticks
             };
             var json = JsonUtility.ToJson(snapshot);
             var roomProps = new ExitGames.Client.Photon.Hashtable
