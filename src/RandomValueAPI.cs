@@ -1,8 +1,4 @@
-using ExitGames.Client.Photon;
-using HarmonyLib;
-using Photon.Pun;
 using System;
-using UnityEngine;
 
 
 namespace RandomValuablePrice

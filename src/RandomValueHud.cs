@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Bootstrap;
 using MoreUIPanel;
 using Photon.Pun;
 using UnityEngine;

@@ -4,12 +4,10 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Photon.Pun;
-using RandomValuablePrice;
 using RandomValueLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine;
 namespace RandomValuablePrice
 {
     [BepInPlugin("talbevo.RandomValuablePrice", "随机贵重物品价格", "2.0.8")]
