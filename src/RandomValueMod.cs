@@ -132,7 +132,7 @@ namespace RandomValuablePrice
         /// </summary>
         public static string CapNote(float oldPrice)
         {
-            if (oldPrice >= 999999f) return "  (已触顶)";
+            if (oldPrice >= RandomValueService.MaxPrice) return "  (已触顶)";
             return string.Empty;
         }
         /// <summary>

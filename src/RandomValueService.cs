@@ -27,7 +27,7 @@ namespace RandomValueLib
     public static class RandomValueService
     {
         /// <summary>价格上限（RandomValueMod.CapNote 的“已触顶”）</summary>
-        private const float MaxPrice = 999999f;
+        internal const float MaxPrice = 999999f;
         /// <summary>名字含此词（不分大小写）即为现金袋</summary>
         private const string CashBagKeyword = "cash bag";
 
